@@ -26,13 +26,12 @@ namespace FirebaseStub
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static HttpListener Start(string prefix)
+        public static void Start(string prefix)
         {
             HttpListener listener = new();
             listener.Prefixes.Add(prefix);
             listener.Start();
             _ = Task.Run(() => Serve(listener));
-            return listener;
         }
 
         private static async Task Serve(HttpListener listener)
