@@ -1,8 +1,11 @@
 // Stand-in for the Firebase Realtime Database REST API, so that Dni_Remoto can run and be tested on this machine.
 // It holds one JSON tree in memory. For a path ending in .json: GET answers that node (or null), PUT sets it and
 // answers the body, POST adds a child under a new unique push key and answers {"name": "<key>"}, DELETE removes it
-// and answers null. Start: dotnet run --project stubs -- http://127.0.0.1:9000/
+// and answers null. Such a request needs "Authorization: Bearer <token>" with a token that POST /token issued
+// (as the OAuth2 token endpoint that stubs/credentials.json names), else 401 {"error": "Permission denied"}.
+// Start: dotnet run --project stubs -- http://127.0.0.1:9000/
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -17,6 +20,7 @@ namespace FirebaseStub
     {
         // The tree's root stands under the key "/" so that every node has a parent object
         private static readonly JsonObject tree = new();
+        private static readonly HashSet<string> tokens = new();
 
         public static void Main(string[] args)
         {
@@ -46,7 +50,21 @@ namespace FirebaseStub
                 {
                     lock (tree)
                     {
-                        answer = Handle(context.Request.HttpMethod, context.Request.Url!.AbsolutePath, body);
+                        if (context.Request.HttpMethod == "POST" && context.Request.Url!.AbsolutePath == "/token")
+                        {
+                            string token = Guid.NewGuid().ToString("N");
+                            tokens.Add(token);
+                            answer = new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600 }.ToJsonString();
+                        }
+                        else if (!tokens.Contains(context.Request.Headers["Authorization"]?.Replace("Bearer ", "") ?? ""))
+                        {
+                            status = 401;
+                            answer = new JsonObject { ["error"] = "Permission denied" }.ToJsonString();
+                        }
+                        else
+                        {
+                            answer = Handle(context.Request.HttpMethod, context.Request.Url!.AbsolutePath, body);
+                        }
                     }
                 }
                 catch (Exception ex) when (ex is JsonException || ex is ArgumentException)

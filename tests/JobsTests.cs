@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Dni_Remoto.Services;
 using Xunit;
@@ -25,8 +26,12 @@ namespace Dni_Remoto.Tests
             databaseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             FirebaseStub.Program.Start(databaseUrl + "/");
+            File.WriteAllText("testCredentials.json", File.ReadAllText("credentials.json").Replace("http://127.0.0.1:9000", databaseUrl));
             File.WriteAllText("appSettings.json",
-                "{\"Firebase\": {\"CredentialsFile\": \"credentials.json\", \"DatabaseUrl\": \"" + databaseUrl + "\"}}");
+                "{\"Firebase\": {\"CredentialsFile\": \"testCredentials.json\", \"DatabaseUrl\": \"" + databaseUrl + "\"}}");
+            // The phone's own token, for the test's requests
+            string token = http.PostAsync(databaseUrl + "/token", null).Result.Content.ReadAsStringAsync().Result;
+            http.DefaultRequestHeaders.Authorization = new("Bearer", JsonDocument.Parse(token).RootElement.GetProperty("access_token").GetString());
         }
 
         private static Task<string> Get(string path) => http.GetStringAsync(databaseUrl + "/" + path + ".json");

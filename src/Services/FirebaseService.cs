@@ -5,6 +5,7 @@ using Google.Apis.Auth.OAuth2;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -33,6 +34,9 @@ namespace Dni_Remoto.Services
             databaseUrl = firebaseSection["DatabaseUrl"].ToString().TrimEnd('/');
 
             GoogleCredential googleCredential = GoogleCredential.FromFile(credentialsFile);
+            // Token OAuth2 para la API REST de Realtime Database, en cada petición
+            string accessToken = googleCredential.CreateScoped("https://www.googleapis.com/auth/firebase.database", "https://www.googleapis.com/auth/userinfo.email").UnderlyingCredential.GetAccessTokenForRequestAsync().Result;
+            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
             UniqueId = GenerateUniqueId().Result;
 
