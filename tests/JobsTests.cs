@@ -48,13 +48,19 @@ namespace Dni_Remoto.Tests
         }
 
         [Fact]
-        public async Task ListenForCertificates_ReturnsOnceAnAuthCertificateIsWritten()
+        public async Task ListenForCertificates_ReturnsOnceBothCertificatesAreWritten()
         {
             FirebaseService service = new();
             using X509Certificate2 certificate = CertificatesServiceTests.MakeCertificate();
-            await Put(service.CertificatesPath, "{\"authCertificate\": \"" + Convert.ToBase64String(certificate.RawData) + "\"}");
+            string base64 = "\"" + Convert.ToBase64String(certificate.RawData) + "\"";
+            await Put(service.CertificatesPath + "/authCertificate", base64);
 
-            await service.ListenForCertificates().WaitAsync(TimeSpan.FromSeconds(10));
+            Task listening = service.ListenForCertificates();
+            await Task.Delay(1000);
+            Assert.False(listening.IsCompleted);
+
+            await Put(service.CertificatesPath + "/signatureCertificate", base64);
+            await listening.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]

@@ -78,6 +78,7 @@ namespace Dni_Remoto.Services
             logger.Log("🔄 Listening for certificate updates...");
 
             bool dataReceived = false;
+            bool authReceived = false;
 
             while (!dataReceived)
             {
@@ -96,16 +97,16 @@ namespace Dni_Remoto.Services
                             string authCert = certs["authCertificate"]?.ToString();
                             string signatureCert = certs["signatureCertificate"]?.ToString();
 
-                            if (!string.IsNullOrEmpty(authCert))
+                            if (!authReceived && !string.IsNullOrEmpty(authCert))
                             {
                                 logger.Log("✅ Received Auth Certificate");
                                 var certAuth = new X509Certificate2(Convert.FromBase64String(authCert));
 
                                 CertificatesService.AddCertificateStore("authCertificate", certAuth);
 
-                                dataReceived = true;
+                                authReceived = true;
                             }
-                            if (!string.IsNullOrEmpty(signatureCert))
+                            if (authReceived && !string.IsNullOrEmpty(signatureCert))
                             {
                                 logger.Log("✅ Received Signature Certificate");
                                 var certSign = new X509Certificate2(Convert.FromBase64String(signatureCert));
