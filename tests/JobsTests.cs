@@ -129,5 +129,35 @@ namespace Dni_Remoto.Tests
             CertificatesService.DeleteCertificateStore(certificate.Thumbprint);
             Assert.Equal(0, CountInStore(certificate.Thumbprint));
         }
+
+        [Fact]
+        public void InstallRootAsTrustAnchor_GoesOnWhenTheLocalMachineStoresCannotBeWritten()
+        {
+            // The root, already in the user's stores; Linux's LocalMachine stores are read-only, as Windows' are to a user
+            using X509Certificate2 root = MakeCertificate();
+            Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "certificates"));
+            File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, "certificates", "dgp_root_cert.crt"), root.RawData);
+            StoreName[] userStores = { StoreName.Root, StoreName.AuthRoot };
+            foreach (StoreName name in userStores)
+            {
+                using X509Store store = new(name, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(root);
+            }
+
+            try
+            {
+                CertificatesService.InstallRootAsTrustAnchor();
+            }
+            finally
+            {
+                foreach (StoreName name in userStores)
+                {
+                    using X509Store store = new(name, StoreLocation.CurrentUser);
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(root);
+                }
+            }
+        }
     }
 }

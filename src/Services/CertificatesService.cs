@@ -335,7 +335,7 @@ namespace Dni_Remoto.Services
                     InstallWithTrustProperties(rootCert, StoreName.Root, StoreLocation.LocalMachine, "Trust Anchor (LocalMachine)");
                     InstallWithTrustProperties(rootCert, StoreName.AuthRoot, StoreLocation.LocalMachine, "Authorized Root (LocalMachine)");
                 }
-                catch (UnauthorizedAccessException)
+                catch (Exception ex) when (ex is UnauthorizedAccessException || ex is CryptographicException)
                 {
                     logger.Log("ℹ️ LocalMachine requiere permisos de administrador, saltando...");
                 }
