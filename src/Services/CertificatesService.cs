@@ -283,11 +283,11 @@ namespace Dni_Remoto.Services
             {
                 pwszProvName = providerName,
                 pwszContainerName = containerName,
-                dwProvType = 2, // PROV_RSA_SIG
+                dwProvType = 0, // 0: proveedor CNG (Key Storage Provider)
                 dwFlags = 1,
                 cProvParam = 0,
                 rgProvParam = IntPtr.Zero,
-                dwKeySpec = 2 // AT_SIGNATURE
+                dwKeySpec = 0 // 0: clave CNG
             };
 
             // Reservar memoria no administrada
@@ -306,7 +306,9 @@ namespace Dni_Remoto.Services
             else
             {
                 // Manejar error si la función falla
-                _ = Marshal.GetLastWin32Error();
+                int error = Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(pProvInfo);
+                throw new CryptographicException(error);
             }
 
             // Liberar memoria no administrada
