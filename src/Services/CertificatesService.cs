@@ -31,8 +31,7 @@ namespace Dni_Remoto.Services
             X509Certificate2Collection certificates = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
             if (certificates.Any())
             {
-                X509Certificate2 certificate = certificates[0];
-                store.Remove(certificate);
+                store.Remove(certificates[0]);
             }
 
             store.Close();
@@ -64,8 +63,7 @@ namespace Dni_Remoto.Services
             }
             catch (Exception ex)
             {
-                string message = ex.Message;
-                logger.Log("❌ Error: " + message);
+                logger.Log("❌ Error: " + ex.Message);
             }
         }
 

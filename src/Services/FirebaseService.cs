@@ -199,8 +199,7 @@ namespace Dni_Remoto.Services
                 return null;
             }
 
-            var cosa = JsonConvert.DeserializeObject<ApiResponse>(signedData);
-            return cosa.signedData;
+            return JsonConvert.DeserializeObject<ApiResponse>(signedData).signedData;
         }
 
         public async Task<bool> DeleteAllSessionData()
