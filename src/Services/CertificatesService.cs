@@ -282,7 +282,7 @@ namespace Dni_Remoto.Services
                 pwszProvName = providerName,
                 pwszContainerName = containerName,
                 dwProvType = 0, // 0: proveedor CNG (Key Storage Provider)
-                dwFlags = 1,
+                dwFlags = CERT_SET_KEY_CONTEXT_PROP_ID,
                 cProvParam = 0,
                 rgProvParam = IntPtr.Zero,
                 dwKeySpec = 0 // 0: clave CNG
